@@ -24,6 +24,14 @@ public sealed class WinMmInput : IDisposable
     [DllImport("winmm.dll")] private static extern uint midiInStop(nint handle);
     [DllImport("winmm.dll")] private static extern uint midiInClose(nint handle);
     private static void Check(uint code){if(code!=0) throw new IOException($"WinMM input operation failed with code {code}.");}
+    public WinMmInput(uint id,string exactName)
+    {
+        var devices=List();if(id>=devices.Length||devices[id].Name!=exactName) throw new IOException("Select an exact dedicated MIDI input.");
+        // The rooted delegate stays callable while the driver holds it; 0x30000 is CALLBACK_FUNCTION.
+        callback=Receive;callbackRoot=GCHandle.Alloc(callback);
+        try{Check(midiInOpen(out handle,id,callback,0,0x30000));}catch{callbackRoot.Free();throw;}
+        try { uint actualId;Check(midiInGetID(handle,out actualId));Caps actual;Check(midiInGetDevCapsW(actualId,out actual,(uint)Marshal.SizeOf<Caps>()));if(actualId!=id||actual.Name!=exactName)throw new IOException("MIDI input changed during open.");Check(midiInStart(handle));}catch{Dispose();throw;}
+    }
     /// <summary>
     /// The count is capped at 128 before the array is sized, and each index is queried separately,
     /// so any failing query aborts the whole listing.
