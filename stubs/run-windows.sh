@@ -16,7 +16,7 @@ if [ ! -x "$wine" ] || ! command -v x86_64-w64-mingw32-gcc >/dev/null; then
 fi
 for source in "$root"/stubs/*.c; do
   case $(basename "$source" .c) in vrchat) target=$app/VRChat.exe; kind=;; *) target=$app/$(basename "$source" .c).dll; kind=-shared;; esac
-  if [ "$source" -nt "$target" ]; then x86_64-w64-mingw32-gcc -O2 -Wall $kind -o "$target" "$source" -lole32; fi
+  if [ "$source" -nt "$target" ]; then x86_64-w64-mingw32-gcc -O2 -Wall $kind -o "$target" "$source" -lole32 -luuid; fi
 done
 dotnet publish "$root/src" -r win-x64 --self-contained -o "$app" -v q >"$log" 2>&1 || { cat "$log" >&2; exit 1; }
 [ -f "$app/cables.txt" ] || cp "$root/stubs/cables.txt" "$app/cables.txt"
@@ -26,6 +26,10 @@ if [ ! -f "$WINEPREFIX/.ready" ]; then
   for value in CurrentBuildNumber CurrentBuild; do
     "$wine" reg add 'HKLM\Software\Microsoft\Windows NT\CurrentVersion' /v $value /t REG_SZ /d 22000 /f >/dev/null 2>&1
   done
+  # The MIDI service stand-in serves the service class; Wine's Z: drive is the root folder.
+  server='HKCR\CLSID\{2BA15E4E-5417-4A66-85B8-2B2260EFBC84}\InprocServer32'
+  "$wine" reg add "$server" /ve /t REG_SZ /d "Z:${app//\//\\}\\midisrv.dll" /f >/dev/null 2>&1
+  "$wine" reg add "$server" /v ThreadingModel /t REG_SZ /d Both /f >/dev/null 2>&1
   touch "$WINEPREFIX/.ready"
 fi
 cd "$app"
