@@ -92,8 +92,8 @@ public static partial class VoiceCapture
         Emit(new { @event = "capture_started" });
         var clock = Stopwatch.StartNew();
         // A single read is started before the loop; whatever line arrives ends recording, and only
-        // finish keeps the take.
-        var input = Console.In.ReadLineAsync(lifetime.Token).AsTask();
+        // finish keeps the take. Console.In reads synchronously, so the read runs on the thread pool.
+        var input = Task.Run(() => Console.In.ReadLineAsync(lifetime.Token).AsTask());
         try
         {
             while (clock.ElapsedMilliseconds < 8000 && count < mono.Length)

@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Starts the program's Windows build under Wine with the stand-ins of this folder:
 #   stubs/run-windows.sh ARGS...
+#   stubs/run-windows.sh --game WAVFILE [SECONDS]
 # The publish, the stand-ins, cables.txt, the wire files and the Wine prefix live in .wine/ (ignored by git).
 set -euo pipefail
 if [ "$(uname -m)" != x86_64 ]; then echo "The Wine runs need an x86_64 machine." >&2; exit 1; fi
@@ -32,5 +33,19 @@ if [ ! -f "$WINEPREFIX/.ready" ]; then
   "$wine" reg add "$server" /v ThreadingModel /t REG_SZ /d Both /f >/dev/null 2>&1
   touch "$WINEPREFIX/.ready"
 fi
+# The game stand-in's WAV may be given relative to the caller's folder.
+[ "${1:-}" = --game ] && [ -f "${2:-}" ] && set -- --game "$(realpath "$2")" "${@:3}"
 cd "$app"
-WINEDLLOVERRIDES="winmm=n" exec "$wine" Overpass.WorldMidi.exe "$@"
+export WINEDLLOVERRIDES="winmm,mmdevapi=n"
+# --game WAVFILE [SECONDS] starts the game stand-in in the background and prints its pid.
+if [ "${1:-}" = --game ]; then
+  shift
+  out=$root/.wine/game.out; : >"$out"
+  "$wine" VRChat.exe "$@" >"$out" 2>&1 &
+  for _ in $(seq 300); do
+    pid=$(tr -d '\r' <"$out" | grep -x '[0-9][0-9]*') && { echo "$pid"; exit 0; }
+    kill -0 $! 2>/dev/null || break; sleep 0.1
+  done
+  cat "$out" >&2; exit 1
+fi
+exec "$wine" Overpass.WorldMidi.exe "$@"
