@@ -19,7 +19,6 @@ typedef struct Object { void **slots; LONG refs; const GUID *iid; void (*drop)(s
 typedef struct { Object base; DWORD flags; BOOL initialized, started, held; HANDLE event, file; DWORD pid; ULONGLONG origin, packets; BYTE buffer[BYTES]; } Client;
 typedef struct { Object base; Client *client; } Capture;
 typedef struct { Object base; IActivateAudioInterfaceCompletionHandler *handler; DWORD pid; HRESULT result; Client *client; } Operation;
-static const GUID OperationId = {0x72a22d78, 0xcde4, 0x431d, {0xb8, 0xcc, 0x84, 0x3a, 0x71, 0x19, 0x9b, 0x6d}};
 static WCHAR folder[MAX_PATH];
 
 BOOL WINAPI DllMain(HINSTANCE module, DWORD reason, LPVOID reserved) {
@@ -134,7 +133,7 @@ __declspec(dllexport) HRESULT WINAPI ActivateAudioInterfaceAsync(LPCWSTR path, R
     *out = NULL;
     if (!path || _wcsicmp(path, L"VAD\\Process_Loopback") || !IsEqualGUID(iid, &IID_IAudioClient) || !handler || !parameters || parameters->vt != VT_BLOB ||
         parameters->blob.cbSize != sizeof *activation || !(activation = (void *)parameters->blob.pBlobData) || activation->type != 1) return E_INVALIDARG;
-    Operation *operation = New(sizeof(Operation), OperationSlots, &OperationId, DropOperation); if (!operation) return E_OUTOFMEMORY;
+    Operation *operation = New(sizeof(Operation), OperationSlots, &IID_IActivateAudioInterfaceAsyncOperation, DropOperation); if (!operation) return E_OUTOFMEMORY;
     operation->handler = handler; IActivateAudioInterfaceCompletionHandler_AddRef(handler); operation->pid = activation->pid; operation->result = E_FAIL;
     AddRef(&operation->base);
     HANDLE thread = CreateThread(NULL, 0, Complete, operation, 0, NULL);

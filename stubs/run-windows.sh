@@ -33,19 +33,17 @@ if [ ! -f "$WINEPREFIX/.ready" ]; then
   "$wine" reg add "$server" /v ThreadingModel /t REG_SZ /d Both /f >/dev/null 2>&1
   touch "$WINEPREFIX/.ready"
 fi
-# The game stand-in's WAV may be given relative to the caller's folder.
-[ "${1:-}" = --game ] && [ -f "${2:-}" ] && set -- --game "$(realpath "$2")" "${@:3}"
-cd "$app"
 export WINEDLLOVERRIDES="winmm,mmdevapi=n"
-# --game WAVFILE [SECONDS] starts the game stand-in in the background and prints its pid.
+# --game WAVFILE [SECONDS] starts the game stand-in in the background, in the caller's folder, and prints its pid.
 if [ "${1:-}" = --game ]; then
   shift
   out=$root/.wine/game.out; : >"$out"
-  "$wine" VRChat.exe "$@" >"$out" 2>&1 &
+  "$wine" "$app/VRChat.exe" "$@" >"$out" 2>&1 &
   for _ in $(seq 300); do
     pid=$(tr -d '\r' <"$out" | grep -x '[0-9][0-9]*') && { echo "$pid"; exit 0; }
     kill -0 $! 2>/dev/null || break; sleep 0.1
   done
   cat "$out" >&2; exit 1
 fi
+cd "$app"
 exec "$wine" Overpass.WorldMidi.exe "$@"
