@@ -174,19 +174,24 @@ public static partial class VoiceCapture
                 startedAsynchronously = false;
                 // Result holds the callback's outer or inner failure code, or its initial failure
                 // code if the callback never stored one.
+                Marshal.ReleaseComObject(operation);
                 Check(notification.Result, "Process audio activation result");
                 client = (IAudioClient)(notification.Client ?? throw new InvalidOperationException("Audio interface missing."));
-                Marshal.ReleaseComObject(operation);
             }
             finally { if (!startedAsynchronously) Marshal.FreeHGlobal(parameter); GC.KeepAlive(notification); }
             // Requests 16-bit stereo integer PCM at 44,100 Hz, which is 4 bytes per frame and
             // 176,400 bytes per second; Extra stays 0.
             var wave = new Wave { Tag = 1, Channels = 2, Rate = Rate, BytesPerSecond = Rate * 4, Align = 4, Bits = 16 };
-            Check(client.Initialize(0 /*shared*/, 0x80060000 /*loopback, event callback, auto convert*/, 0, 0, ref wave, 0), "Process audio format initialization");
-            Check(client.SetEventHandle(samples.SafeWaitHandle.DangerousGetHandle()), "Process audio notification setup");
-            var captureId = typeof(IAudioCaptureClient).GUID;
-            Check(client.GetService(ref captureId, out var service), "Process audio capture service");
-            capture = (IAudioCaptureClient)service;
+            try
+            {
+                Check(client.Initialize(0 /*shared*/, 0x80060000 /*loopback, event callback, auto convert*/, 0, 0, ref wave, 0), "Process audio format initialization");
+                Check(client.SetEventHandle(samples.SafeWaitHandle.DangerousGetHandle()), "Process audio notification setup");
+                var captureId = typeof(IAudioCaptureClient).GUID;
+                Check(client.GetService(ref captureId, out var service), "Process audio capture service");
+                capture = (IAudioCaptureClient)service;
+            }
+            // Dispose never runs for a constructor that throws, so the client and the event are released here.
+            catch { Marshal.ReleaseComObject(client); samples.Dispose(); throw; }
         }
         /// <summary>
         /// running makes Stop do nothing unless Start succeeded, so calling Dispose after an
