@@ -172,9 +172,9 @@ public static partial class VoiceCapture
                 // Waits up to eight seconds for Completion to signal.
                 if (!notification.Done.WaitOne(8_000)) throw new TimeoutException("VRChat audio activation timed out.");
                 startedAsynchronously = false;
+                Marshal.ReleaseComObject(operation);
                 // Result holds the callback's outer or inner failure code, or its initial failure
                 // code if the callback never stored one.
-                Marshal.ReleaseComObject(operation);
                 Check(notification.Result, "Process audio activation result");
                 client = (IAudioClient)(notification.Client ?? throw new InvalidOperationException("Audio interface missing."));
             }
