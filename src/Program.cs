@@ -276,13 +276,13 @@ public static class MidiSetup {
         // Packets go out 10 ms apart. The poll then waits until 256 messages are captured or 3 s
         // have passed since the clock started.
         foreach(var packet in packets){output.Send(packet);await Task.Delay(10);}
-        while(input.Snapshot().Item1.Length<expected.Length&&clock.ElapsedMilliseconds<3000)
+        while(input.Snapshot().Words.Length<expected.Length&&clock.ElapsedMilliseconds<3000)
             await Task.Delay(10);
         // The extra 100 ms lets surplus messages arrive, so they fail the exact comparison.
         await Task.Delay(100);
         input.Dispose();
         var result = input.Snapshot();
-        Verify(expected, result.Item1, result.Item2);
+        Verify(expected, result.Words, result.Errors);
         return new { @event = "midi_local_roundtrip_passed", schema_version = 1,
             output_id = outputId, output_name = args[4], input_id = inputId, input_name = args[8],
             packets = packets.Length, messages = expected.Length,
