@@ -86,7 +86,7 @@ public sealed record MidiCableOwnership(int SchemaVersion, Guid Association, str
  /// The record is validated before Update and deleted only after Update returns; no record reports
  /// absent.
  /// </summary>
- public static object Remove(string path){using var heldPath=Lock(path);if(!File.Exists(path))return new{@event="owned_midi_cable_absent"};var ownership=Read(path);using var service=new WindowsMidiService();service.Update(WindowsMidiService.RemovePayload(ownership.Association));File.Delete(path);return new{@event="owned_midi_cable_removed",association_id=ownership.Association,shared_driver_removed=false,settings_only_for_recorded_pair=true};}
+ public static object Remove(string path){using var held=Lock(path);if(!File.Exists(path))return new{@event="owned_midi_cable_absent"};var ownership=Read(path);using var service=new WindowsMidiService();service.Update(WindowsMidiService.RemovePayload(ownership.Association));File.Delete(path);return new{@event="owned_midi_cable_removed",association_id=ownership.Association,shared_driver_removed=false,settings_only_for_recorded_pair=true};}
 }
 
 /// <summary>
